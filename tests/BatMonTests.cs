@@ -56,9 +56,8 @@ namespace RentaRel.Tests {
             List<string> output = Run("1", "Discharging", 2);
 
             string[] readouts = output.Where(line => line.Contains("Active for")).ToArray();
-            Assert.Contains("57% remaining\tActive for 0h0m0s\tDISCHARGING", readouts[0]);
-            Assert.Contains("57% remaining\tActive for 0h0m1s\tDISCHARGING", readouts[1]);
-            Assert.True(readouts.All(line => line.EndsWith("\tDISCHARGING")));
+            Assert.EndsWith("\t57% remaining\tActive for 0h0m0s\tDISCHARGING", readouts[0]);
+            Assert.EndsWith("\t57% remaining\tActive for 0h0m1s\tDISCHARGING", readouts[1]);
 
             string logFile = Assert.Single(Directory.GetFiles(workFolder));
             Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d-\d\d-\d\d - TESTHOST\.txt$", Path.GetFileName(logFile));
