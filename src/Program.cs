@@ -64,18 +64,18 @@ namespace RentaRel {
                 string chargingOrNot = ChargingOrNot();
 
                 //Compile this data and prepare for output:
-                string currentTestedPage = (
+                string logLine = (
                      currentDateTime + "\t" + chargeRemaining + "\t" + activeTimeString + chargingOrNot
                 );
 
                 //Open log file, write to it, close file:
-                using (FileStream logFilePath = File.Open(logFile, FileMode.Append, FileAccess.Write, FileShare.None)) {
-                    byte[] info = new UTF8Encoding(true).GetBytes(currentTestedPage + "\n");
-                    logFilePath.Write(info, 0, info.Length);
+                using (FileStream logFileStream = File.Open(logFile, FileMode.Append, FileAccess.Write, FileShare.None)) {
+                    byte[] info = new UTF8Encoding(true).GetBytes(logLine + "\n");
+                    logFileStream.Write(info, 0, info.Length);
                 }
 
                 //Output to user:
-                Console.WriteLine(currentTestedPage);
+                Console.WriteLine(logLine);
 
                 //Increment active time and sleep for the given duration:
                 activeTime += sleepTime;
