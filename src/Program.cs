@@ -135,8 +135,7 @@ namespace RentaRel {
             activeTime = (activeTime / 60);
             //Hours:
             int hours = activeTime % 60;
-            string result = ("Active for " + hours.ToString() + "h" + minutes.ToString() + "m" + seconds.ToString() + "s");
-            return result;
+            return "Active for " + hours.ToString() + "h" + minutes.ToString() + "m" + seconds.ToString() + "s";
         }
 
     }
